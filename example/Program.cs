@@ -19,7 +19,7 @@ namespace ColorManager {
       if (args.Length > 5) quantizer.ErrorDiffusion = bool.Parse(args[5]);
       if (args.Length > 6) quantizer.TransparentThreshold = byte.Parse(args[6]);
 
-      // ColorQuantizer reads four bytes a pixel, so the input is drawn onto a 32-bit ARGB bitmap.
+      // The input is drawn onto a 32-bit ARGB bitmap, the source format that ColorQuantizer documents.
       Bitmap srcBitmap;
       using (Image input = Image.FromFile(args[0])) {
         srcBitmap = new Bitmap(input.Width, input.Height, PixelFormat.Format32bppArgb);

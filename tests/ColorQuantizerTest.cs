@@ -24,8 +24,8 @@ namespace ColorManager {
       }
     }
 
-    private static Bitmap MakeBitmap(int width, int height, Func<int, int, Color> color) {
-      Bitmap bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
+    private static Bitmap MakeBitmap(int width, int height, Func<int, int, Color> color, PixelFormat format = PixelFormat.Format32bppArgb) {
+      Bitmap bitmap = new Bitmap(width, height, format);
       for (int y = 0; y < height; y++) {
         for (int x = 0; x < width; x++) {
           bitmap.SetPixel(x, y, color(x, y));
@@ -94,6 +94,10 @@ namespace ColorManager {
       for (int x = 0; x < src.Width; x++) {
         Assert.Equal(src.GetPixel(x, 0).ToArgb(), dst.Palette.Entries[IndexAt(dst, x, 0)].ToArgb());
       }
+      // Both Windows tables hold light grey in row 7.
+      if (type != EPalleteType.WEB_SAFE) {
+        Assert.Equal(Color.FromArgb(192, 192, 192).ToArgb(), dst.Palette.Entries[7].ToArgb());
+      }
     }
 
     [Fact]
@@ -110,6 +114,10 @@ namespace ColorManager {
 
       Assert.True(quantizer.ReduceColor(src, out dst));
       AssertTable(table, dst);
+      Assert.Equal(new[] { 0, 1, 2, 1 }, new[] { IndexAt(dst, 0, 0), IndexAt(dst, 1, 0), IndexAt(dst, 2, 0), IndexAt(dst, 3, 0) });
+
+      // A 24-bit source is read as 32-bit ARGB and gives the same indices.
+      Assert.True(quantizer.ReduceColor(MakeBitmap(colors.Length, 1, (x, y) => colors[x], PixelFormat.Format24bppRgb), out dst));
       Assert.Equal(new[] { 0, 1, 2, 1 }, new[] { IndexAt(dst, 0, 0), IndexAt(dst, 1, 0), IndexAt(dst, 2, 0), IndexAt(dst, 3, 0) });
     }
 
