@@ -411,9 +411,9 @@ namespace ColorManager {
       int  dist = 0, dist_tmp = 0, nearest = 0;
 
       byte A = argb.A;
-      int  R = (int)argb.R;
-      int  G = (int)argb.G;
-      int  B = (int)argb.B;
+      int  R = argb.R;
+      int  G = argb.G;
+      int  B = argb.B;
       // Pixels with alpha below the threshold always map to index 0, whatever their colour.
       if (A < transparentThreshold) {
         return 0;
@@ -465,9 +465,9 @@ namespace ColorManager {
       // The error is taken against the colour that was read, which already includes error pushed
       // in from earlier pixels. That is why it is computed per pixel, in scan order, before moving
       // on.
-      int errR = (int)(srcArgb.R - pal_proc[dstIndex, 1]);
-      int errG = (int)(srcArgb.G - pal_proc[dstIndex, 2]);
-      int errB = (int)(srcArgb.B - pal_proc[dstIndex, 3]);
+      int errR = srcArgb.R - pal_proc[dstIndex, 1];
+      int errG = srcArgb.G - pal_proc[dstIndex, 2];
+      int errB = srcArgb.B - pal_proc[dstIndex, 3];
 
       // Default
       if (srcX < (data.Width - 1)) {          // Rightmost
